@@ -237,8 +237,9 @@ public class Inventory
         return null;
     }
 
-    // Tops up stacks of the same item first, then takes a free slot; what does not fit stays on the item.
-    public bool AddItem(ItemDrop.ItemData item)
+    // Tops up stacks of the same item first, then takes a free slot from the given row on; what
+    // does not fit stays on the item.
+    public bool AddItem(ItemDrop.ItemData item, int fromRow = 0)
     {
         foreach (var stack in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality))
         {
@@ -247,14 +248,14 @@ public class Inventory
             item.m_stack -= n;
             if (item.m_stack == 0) return true;
         }
-        Vector2i? slot = FindEmptySlot();
+        Vector2i? slot = FindEmptySlot(fromRow);
         if (slot == null) return false;
         item.m_gridPos = slot.Value;
         m_inventory.Add(item);
         return true;
     }
 
-    // Adds `stack` of an ObjectDB item, a full stack a slot; false when some did not fit.
+    // Adds `stack` of an ObjectDB item; false when some did not fit.
     public bool AddItem(string name, int stack, int fromRow = 0)
     {
         ItemDrop.ItemData template = ObjectDB.instance.GetItemPrefab(name)?.GetComponent<ItemDrop>().m_itemData;
@@ -263,10 +264,7 @@ public class Inventory
         {
             ItemDrop.ItemData item = template.Clone();
             item.m_stack = Math.Min(stack, template.m_shared.m_maxStackSize);
-            Vector2i? slot = FindEmptySlot(fromRow);
-            if (slot == null) return false;
-            item.m_gridPos = slot.Value;
-            m_inventory.Add(item);
+            if (!AddItem(item, fromRow)) return false;
         }
         return true;
     }
@@ -346,9 +344,10 @@ public class Player : Humanoid
         m_health = m_maxHealth = m_baseHP;
     }
 
-    // The game's frame: foods burn, the maxima follow them, the power cools down.
+    // The game's frame, for the local player: foods burn, the maxima follow them, the power cools down.
     private void Update()
     {
+        if (this != m_localPlayer) return;
         foreach (Food food in m_foods)
         {
             food.m_time -= Time.deltaTime;
