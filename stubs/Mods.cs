@@ -34,27 +34,27 @@ namespace SeedBed
     // A bed: seeds put in grow for m_growSeconds of world time; Interact then gives them to the user.
     public class Germination : MonoBehaviour, Interactable
     {
-        private static readonly int s_seed = "seedbed_seed".GetStableHashCode(), s_count = "seedbed_count".GetStableHashCode(), s_planted = "seedbed_planted".GetStableHashCode();
         public float m_growSeconds = 600f;
-
-        private ZDO Zdo => GetComponent<ZNetView>().GetZDO();
+        private string m_seed;
+        private int m_count;
+        private double m_planted;
 
         public void Plant(string seed, int count)
         {
-            Zdo.Set(s_seed, seed);
-            Zdo.Set(s_count, count);
-            Zdo.Set(s_planted, (float)ZNet.instance.GetTimeSeconds());
+            m_seed = seed;
+            m_count = count;
+            m_planted = ZNet.instance.GetTimeSeconds();
         }
 
-        public int GrownSeeds() => ZNet.instance.GetTimeSeconds() - Zdo.GetFloat(s_planted) >= m_growSeconds ? Zdo.GetInt(s_count) : 0;
+        public int GrownSeeds() => ZNet.instance.GetTimeSeconds() - m_planted >= m_growSeconds ? m_count : 0;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
             int grown = GrownSeeds();
             if (hold || grown == 0) return false;
-            Zdo.Set(s_count, 0);
-            return user.GetInventory().AddItem(Zdo.GetString(s_seed), grown);
+            m_count = 0;
+            return user.GetInventory().AddItem(m_seed, grown);
         }
     }
 }
