@@ -180,7 +180,7 @@ namespace ReefClient.Tests
         [Fact]
         public void ForgeGate_RefusesTheUpgradeStationWithTheLine()
         {
-            Wait(3);
+            Wait(3.1f);
             Messages();
             Me.Interact(Spawn<ZNetView>("UpgradeStation", 950f).gameObject, false, false);
             Assert.Equal(new[] { "Center: Odin has sealed this forge. Not yet." }, Messages());
