@@ -27,7 +27,7 @@ internal static class Program
             if (w.Length == 0) continue;
             Out.WriteLine("> " + line.Trim());
             try { Run(w, line.Trim().Substring(w[0].Length).Trim()); }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
+            catch (Exception e)
             {
                 Out.WriteLine($"wrong argument for '{w[0]}': {e.Message}");
             }

@@ -282,6 +282,7 @@ namespace ReefClient.Tests
             Assert.Contains("ConfigVersion = 2", File.ReadAllText(path));
             Assert.Equal(5f, DrainAfterBind(2));
             ReefAdrenaline.Bind(Chainloader.PluginInfos[ReefClientPlugin.GUID].Instance.Config);
+            File.Delete(path);
         }
 
         [Fact]
