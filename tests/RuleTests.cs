@@ -151,11 +151,12 @@ namespace ReefClient.Tests
         public void Torches_OtherFireplacesBurn_TorchesBurnWhenDisabled()
         {
             var camp = Spawn<Fireplace>("fire_pit", 2500f);
+            Wait(30);
+            Assert.Equal(1f, Zdo(camp).GetFloat(ZDOVars.s_fuel), 1);
             ReefTorches.Enabled.Value = false;
             var torch = Spawn<Fireplace>("piece_groundtorch_wood", 2501f);
             Wait(30);
             ReefTorches.Enabled.Value = true;
-            Assert.Equal(1f, Zdo(camp).GetFloat(ZDOVars.s_fuel), 1);
             Assert.Equal(0.5f, Zdo(torch).GetFloat(ZDOVars.s_fuel), 1);
         }
 
