@@ -24,6 +24,8 @@ namespace ReefClient.Tests
             Frame();
         }
 
+        internal static void Load() { }    // the first call runs the static constructor
+
         internal static Player Me => GameSession.Local;
         internal static Player Astrid => GameSession.Objects["Astrid"].GetComponent<Player>();
 

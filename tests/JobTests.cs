@@ -16,6 +16,8 @@ namespace ReefClient.Tests
     // One test a job of JOBS.md, on its main path, from the game's side.
     public class JobTests
     {
+        public JobTests() => Load();
+
         [Fact]
         public void Load_BindsEverySection_PatchesAndUnpatches()
         {

@@ -15,6 +15,8 @@ namespace ReefClient.Tests
     // The rules, branches and error paths that the jobs rest on; each test restores what it set.
     public class RuleTests
     {
+        public RuleTests() => Load();
+
         private static readonly HitData Lethal = new HitData { m_damage = { m_damage = 1000f } };
 
         [Fact]
