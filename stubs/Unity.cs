@@ -242,7 +242,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, E = 101, R = 114, RightControl = 305, LeftControl = 306, LeftAlt = 308, F8 = 289, LeftShift = 304
+        None = 0, E = 101, R = 114, LeftControl = 306
     }
 
     // Keys: the host holds, releases or presses (down for the next frame only).
@@ -269,7 +269,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
     }
 
@@ -370,7 +369,7 @@ namespace TMPro
 
     public enum TextAlignmentOptions { Left, Midline }
 
-    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextWrappingModes { NoWrap }
 
     public class TMP_FontAsset : Object
     {
