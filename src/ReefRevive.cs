@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -22,6 +23,7 @@ namespace ReefClient
         private static readonly int DownedKey = "reef_downed".GetStableHashCode();
         private static readonly Dictionary<Player, float> deadlines = new Dictionary<Player, float>(); // downed players owned here → Time.time of death
         private static bool lettingDeathThrough;
+        private static readonly MethodInfo onDeath = AccessTools.Method(typeof(Player), "OnDeath");   // not public: called through reflection
 
         internal static void Bind(ConfigFile config)
         {
@@ -140,7 +142,7 @@ namespace ReefClient
                     if (down.Key == null) continue;   // gone with its object
                     StandUp(down.Key);
                     lettingDeathThrough = true;
-                    try { AccessTools.Method(typeof(Player), "OnDeath").Invoke(down.Key, null); }
+                    try { onDeath.Invoke(down.Key, null); }
                     finally { lettingDeathThrough = false; }
                     ReefClientPlugin.Log.LogInfo($"revive: {down.Key.GetPlayerName()} was not revived in time");
                 }
