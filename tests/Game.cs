@@ -68,6 +68,17 @@ namespace ReefClient.Tests
             return item;
         }
 
+        // Inventory open (the chests around are listed), the deposit key pressed, inventory closed.
+        internal static void RunDeposit()
+        {
+            InventoryGui.instance.m_visible = true;
+            Frame();
+            Input.Press(KeyCode.R);
+            Frame();
+            InventoryGui.instance.m_visible = false;
+            Frame();
+        }
+
         internal static int Count(Inventory inv, string name) => inv.GetAllItems().Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
     }
 }

@@ -111,16 +111,6 @@ namespace ReefClient.Tests
             Assert.Contains("Center: 20 items deposited into 1 chest", Messages());
         }
 
-        internal static void RunDeposit()
-        {
-            InventoryGui.instance.m_visible = true;
-            Frame();
-            Input.Press(KeyCode.R);
-            Frame();
-            InventoryGui.instance.m_visible = false;
-            Frame();
-        }
-
         [Fact]
         public void FoodCurve_HalfBurnedFoodKeepsNearlyAll()
         {

@@ -103,7 +103,7 @@ namespace ReefClient.Tests
             Give("Wood", 5, 4).m_customData["eaqs_slot"] = "1";
             foreach (string item in new[] { "Stone", "Honey", "Raspberry" }) Give(item, 2, 3);
             Give("Wood", 3, 3);
-            string log = Log(JobTests.RunDeposit);
+            string log = Log(RunDeposit);
             Assert.Equal(new[] { 4, 1 }, new[] { Count(open.GetInventory(), "Wood"), Count(open.GetInventory(), "SwordIron") });
             Assert.Equal(new[] { 10, 1, 2, 2, 2 }, new[] { "Wood", "SwordIron", "Stone", "Honey", "Raspberry" }.Select(n => Count(Me.GetInventory(), n)));
             Assert.Contains("3 skipped", log);
@@ -121,10 +121,10 @@ namespace ReefClient.Tests
             far.GetInventory().AddItem("Wood", 1);
             Give("Wood", 10, 3);
             Give("Honey", 3, 3);
-            JobTests.RunDeposit();
+            RunDeposit();
             Assert.Equal(new[] { 50, 9, 3 }, new[] { Count(near.GetInventory(), "Wood"), Count(far.GetInventory(), "Wood"), Count(Me.GetInventory(), "Honey") });
             Deposit.AnyChest.Value = true;
-            JobTests.RunDeposit();
+            RunDeposit();
             Deposit.AnyChest.Value = false;
             Assert.Equal(3, Count(far.GetInventory(), "Honey"));
         }
