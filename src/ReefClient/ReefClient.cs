@@ -6,7 +6,7 @@ using System;
 
 namespace ReefClient
 {
-    [BepInPlugin("reef.client", "Reef Client", "0.6.6")]
+    [BepInPlugin(GUID, NAME, VERSION)]
     [BepInDependency("blacks7ar.SeedBed", BepInDependency.DependencyFlags.SoftDependency)]
     public class ReefClientPlugin : BaseUnityPlugin
     {
@@ -82,7 +82,7 @@ namespace ReefClient
             harmony.PatchAll(typeof(ReefUpgradeKeep.OnSpawnedPatch));
             ReefSeedBed.Patch(harmony);
 
-            Log.LogInfo("Reef Client 0.6.6 loaded (build: reef)");
+            Log.LogInfo(NAME + " " + VERSION + " loaded (build: " + BUILD + ")");
         }
 
         private void OnDestroy()
