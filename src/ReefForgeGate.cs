@@ -63,7 +63,7 @@ namespace ReefClient
         [HarmonyPatch(typeof(Player), "Interact", new Type[] { typeof(GameObject), typeof(bool), typeof(bool) })]
         internal static class InteractPatch
         {
-            [HarmonyPriority(800)]
+            [HarmonyPriority(Priority.First)]
             private static bool Prefix(Player __instance, GameObject go, bool hold, bool alt)
             {
                 try
