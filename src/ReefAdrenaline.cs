@@ -49,7 +49,7 @@ namespace ReefClient
             try
             {
                 int old = ConfigVersion.Value;
-                if (old >= 2) return;
+                if (old >= CurrentVersion) return;
                 string was = Show();
                 DrainEmpty.Value = (float)DrainEmpty.DefaultValue;
                 DrainFull.Value = (float)DrainFull.DefaultValue;
