@@ -55,7 +55,7 @@ namespace ReefClient
             {
                 if (food == null || food.m_item == null || food.m_item.m_shared == null) continue;
                 var sh = food.m_item.m_shared;
-                parts.Add($"{food.m_name} {Mathf.RoundToInt(Elapsed(food, sh) * MaxExponent)}% eaten");
+                parts.Add($"{food.m_name} {Mathf.RoundToInt(Elapsed(food, sh) * 100f)}% eaten");
             }
             ReefClientPlugin.Log.LogInfo($"food curve: max hp {Mathf.RoundToInt(hp)} (vanilla would be {Mathf.RoundToInt(vanillaHp)}) — {string.Join(", ", parts.ToArray())}");
         }
