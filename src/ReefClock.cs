@@ -118,7 +118,7 @@ namespace ReefClient
                 label.font = src.font; label.fontSharedMaterial = src.fontSharedMaterial; label.color = src.color;
             }
             else
-                label.color = new Color(0.95f, NightStart, 0.5f, 1f);
+                label.color = new Color(0.95f, 0.85f, 0.5f, 1f);
             label.fontSize = size * 0.85f;
             label.alignment = TextAlignmentOptions.Midline;
             label.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
