@@ -13,11 +13,11 @@ namespace ReefClient
     // The game's phases: morning starts at 0.15, night at 0.85 of the day fraction.
     internal static class ReefClock
     {
-        internal static BepInEx.Configuration.ConfigEntry<bool> Enabled;
-        internal static BepInEx.Configuration.ConfigEntry<bool> ShowCountdown;
-        internal static BepInEx.Configuration.ConfigEntry<float> X;
-        internal static BepInEx.Configuration.ConfigEntry<float> Y;
-        internal static BepInEx.Configuration.ConfigEntry<float> Size;
+        internal static ConfigEntry<bool> Enabled;
+        internal static ConfigEntry<bool> ShowCountdown;
+        internal static ConfigEntry<float> X;
+        internal static ConfigEntry<float> Y;
+        internal static ConfigEntry<float> Size;
 
         private const float NightStart = 0.85f, MorningStart = 0.15f;
 
@@ -121,7 +121,7 @@ namespace ReefClient
                 label.color = new Color(0.95f, 0.85f, 0.5f, 1f);
             label.fontSize = size * 0.85f;
             label.alignment = TextAlignmentOptions.Midline;
-            label.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
+            label.textWrappingMode = TextWrappingModes.NoWrap;
             label.raycastTarget = false;
             label.text = "";
             nextRefresh = 0f;

@@ -76,7 +76,7 @@ namespace ReefClient
                         string line = Line?.Value ?? "";
                         if (line.Length > 0)
                             __instance.Message(MessageHud.MessageType.Center, line);
-                        ReefClientPlugin.Log.LogInfo($"forge gate: refused {Utils.GetPrefabName((go.GetComponentInParent<ZNetView>())?.gameObject ?? go.transform.root.gameObject)}");
+                        ReefClientPlugin.Log.LogInfo($"forge gate: refused {Utils.GetPrefabName(go.GetComponentInParent<ZNetView>()?.gameObject ?? go.transform.root.gameObject)}");
                     }
                     return false;
                 }
